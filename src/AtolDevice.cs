@@ -311,7 +311,7 @@ namespace _norririo.checkout
             fptr.setParam(65645, jsonTask.ToString());
             // Validation and processing share one parameter, so the task text is set again before
             // processing.
-            if (fptr.validateJson() > 0)
+            if (fptr.validateJson() != 0)
                 throw new AtolJsonTaskValidationException(fptr.errorCode() + " " + fptr.errorDescription());
 
             fptr.setParam(65645, jsonTask.ToString());
