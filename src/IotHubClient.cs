@@ -416,7 +416,7 @@ namespace _norririo.checkout
             };
         }
 
-        private static async Task notify(JObject ticket, HttpClient cli, JObject resultTicket)
+        private async Task notify(JObject ticket, HttpClient cli, JObject resultTicket)
         {
             if (!string.IsNullOrEmpty(ticket["cloudfprintData"]["urlevent"]?.ToString() ?? ""))
             {
@@ -453,7 +453,7 @@ namespace _norririo.checkout
             }
             else
             {
-                await cli.PostAsync("https://push-service.example/cloudfprint/v2/push/sendPush.php", new FormUrlEncodedContent(new KeyValuePair<string, string>[3]
+                await cli.PostAsync(Configuration["pushUrl"] ?? "https://push-service.example/cloudfprint/v2/push/sendPush.php", new FormUrlEncodedContent(new KeyValuePair<string, string>[3]
                 {
                     new KeyValuePair<string, string>("api_key", "YOUR_PUSH_API_KEY"),
                     new KeyValuePair<string, string>("subscription", ticket["cloudfprintData"]["POS"].ToString()),
@@ -556,7 +556,7 @@ namespace _norririo.checkout
                 {
                     using (HttpClient cli = new HttpClient())
                     {
-                        HttpResponseMessage obj = await cli.PostAsync("https://register.example/cloudfprint/api/register", new StringContent(deviceId.ToString(), Encoding.UTF8, "application/json"));
+                        HttpResponseMessage obj = await cli.PostAsync(Configuration["registerUrl"] ?? "https://register.example/cloudfprint/api/register", new StringContent(deviceId.ToString(), Encoding.UTF8, "application/json"));
                         string content = await obj.Content.ReadAsStringAsync();
                         connString = JObject.Parse(content)["connString"].ToString();
                         Console.Out.WriteLine("DBG: connection string received");
