@@ -40,58 +40,58 @@ namespace Cloud
                 string answer = "";
                 try
                 {
-                if (request.HttpMethod == "GET" && path == "/log")
-                {
-                    answer = log.ToString();
-                }
-                else if (path == "/cloudfprint/api/register")
-                {
-                    string id = (string)JObject.Parse(body)["id"];
-                    if (!keys.ContainsKey(id)) keys[id] = RandomNumberGenerator.GetBytes(32);
-                    answer = new JObject { ["connString"] = $"HostName={host};DeviceId={id};SharedAccessKey={Convert.ToBase64String(keys[id])}" }.ToString();
-                }
-                else if (parts[0] == "devices" && parts.Length == 3 && parts[2] == "key")
-                {
-                    keys[parts[1]] = RandomNumberGenerator.GetBytes(32);
-                }
-                else if (parts[0] == "devices" && parts.Length >= 4)
-                {
-                    List<(string ETag, string Body, DateTime Locked)> queue = queues.TryGetValue(parts[1], out var q) ? q : queues[parts[1]] = new();
-                    if (request.HttpMethod == "POST")
+                    if (request.HttpMethod == "GET" && path == "/log")
                     {
-                        queue.Add((Guid.NewGuid().ToString("N"), body, DateTime.MinValue));
+                        answer = log.ToString();
                     }
-                    else if (!Signed(request.Headers["Authorization"], host + "/devices/" + parts[1], keys.GetValueOrDefault(parts[1])))
+                    else if (path == "/cloudfprint/api/register")
                     {
-                        status = 401;
+                        string id = (string)JObject.Parse(body)["id"];
+                        if (!keys.ContainsKey(id)) keys[id] = RandomNumberGenerator.GetBytes(32);
+                        answer = new JObject { ["connString"] = $"HostName={host};DeviceId={id};SharedAccessKey={Convert.ToBase64String(keys[id])}" }.ToString();
                     }
-                    else if (request.HttpMethod == "DELETE")
+                    else if (parts[0] == "devices" && parts.Length == 3 && parts[2] == "key")
                     {
-                        queue.RemoveAll(message => message.ETag == parts[^1]);
+                        keys[parts[1]] = RandomNumberGenerator.GetBytes(32);
                     }
-                    else if (queue.FindIndex(message => message.Locked < DateTime.Now) is int next && next < 0)
+                    else if (parts[0] == "devices" && parts.Length >= 4)
                     {
-                        status = 204;
+                        List<(string ETag, string Body, DateTime Locked)> queue = queues.TryGetValue(parts[1], out var q) ? q : queues[parts[1]] = new();
+                        if (request.HttpMethod == "POST")
+                        {
+                            queue.Add((Guid.NewGuid().ToString("N"), body, DateTime.MinValue));
+                        }
+                        else if (!Signed(request.Headers["Authorization"], host + "/devices/" + parts[1], keys.GetValueOrDefault(parts[1])))
+                        {
+                            status = 401;
+                        }
+                        else if (request.HttpMethod == "DELETE")
+                        {
+                            queue.RemoveAll(message => message.ETag == parts[^1]);
+                        }
+                        else if (queue.FindIndex(message => message.Locked < DateTime.Now) is int next && next < 0)
+                        {
+                            status = 204;
+                        }
+                        else
+                        {
+                            // A message handed out stays locked to its receiver for 30 s or until completed.
+                            queue[next] = queue[next] with { Locked = DateTime.Now.AddSeconds(30) };
+                            context.Response.Headers["ETag"] = "\"" + queue[next].ETag + "\"";
+                            answer = queue[next].Body;
+                        }
                     }
-                    else
+                    else if (parts[0] == "rest")
                     {
-                        // A message handed out stays locked to its receiver for 30 s or until completed.
-                        queue[next] = queue[next] with { Locked = DateTime.Now.AddSeconds(30) };
-                        context.Response.Headers["ETag"] = "\"" + queue[next].ETag + "\"";
-                        answer = queue[next].Body;
+                        JObject call = body.StartsWith('{') ? JObject.Parse(body) : new JObject();
+                        string id = call["id"]?.ToString() ?? "";
+                        if (parts[^1] == "catalog.product.update")
+                        {
+                            if (!products.ContainsKey(id)) products[id] = new JObject();
+                            products[id].Merge(call["fields"]);
+                        }
+                        answer = new JObject { ["result"] = parts[^1] == "catalog.product.get" ? new JObject { ["product"] = products.GetValueOrDefault(id) } : true }.ToString();
                     }
-                }
-                else if (parts[0] == "rest")
-                {
-                    JObject call = body.StartsWith('{') ? JObject.Parse(body) : new JObject();
-                    string id = call["id"]?.ToString() ?? "";
-                    if (parts[^1] == "catalog.product.update")
-                    {
-                        if (!products.ContainsKey(id)) products[id] = new JObject();
-                        products[id].Merge(call["fields"]);
-                    }
-                    answer = new JObject { ["result"] = parts[^1] == "catalog.product.get" ? new JObject { ["product"] = products.GetValueOrDefault(id) } : true }.ToString();
-                }
                 }
                 catch (Exception e)
                 {
