@@ -76,6 +76,7 @@ namespace _norririo.checkout
             if (ShouldClientBeInitialized(s_connectionStatus) && deviceClient != null)
             {
                 await Console.Out.WriteLineAsync("DBG: ShouldClientBeInitialized");
+                deviceClient.SetConnectionStatusChangesHandler(null);
                 await deviceClient.CloseAsync();
                 deviceClient.Dispose();
                 deviceClient = null;
@@ -400,6 +401,9 @@ namespace _norririo.checkout
                 await deviceClient.OpenAsync();
             }
             catch (UnauthorizedException)
+            {
+            }
+            catch (IotHubCommunicationException)
             {
             }
         }

@@ -11,7 +11,7 @@ namespace Microsoft.Azure.Devices.Client
 {
     public enum ConnectionStatus { Disconnected, Disconnected_Retrying, Connected, Disabled }
 
-    public enum ConnectionStatusChangeReason { Connection_Ok, Device_Disabled, No_Network, Bad_Credential, Retry_Expired, Communication_Error }
+    public enum ConnectionStatusChangeReason { Connection_Ok, Device_Disabled, No_Network, Bad_Credential, Retry_Expired, Communication_Error, Client_Close }
 
     public enum TransportType { Amqp_WebSocket_Only }
 
@@ -48,6 +48,7 @@ namespace Microsoft.Azure.Devices.Client
         private object handlerContext;
         private ConnectionStatus status;
         private CancellationTokenSource stop;
+        private Message received;
 
         private DeviceClient(string connectionString)
         {
@@ -92,13 +93,16 @@ namespace Microsoft.Azure.Devices.Client
             {
                 _ = Task.Run(async () =>
                 {
+                    if (received != null) await messageHandler(received, handlerContext);
                     while (await Poll(token, messageHandler)) await Task.Delay(1000);
                 });
             }
         }
 
         // Asks the hub once, again each second while it cannot be reached, and hands a message to
-        // onMessage. False when the client stops: closed, refused, or 5 failures in a row.
+        // onMessage; when opening (no onMessage), the message waits for the receive loop. False when
+        // the client stops: closed, refused, or 5 failures in a row; when opening, a refusal or the
+        // 5th failure throws.
         private async Task<bool> Poll(CancellationToken token, Func<Message, object, Task> onMessage)
         {
             for (int failures = 0; !token.IsCancellationRequested; await Task.Delay(1000))
@@ -116,6 +120,7 @@ namespace Microsoft.Azure.Devices.Client
                         continue;
                     }
                     Report(ConnectionStatus.Disconnected, ConnectionStatusChangeReason.Retry_Expired);
+                    if (onMessage == null) throw new IotHubCommunicationException();
                     return false;
                 }
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
@@ -125,9 +130,11 @@ namespace Microsoft.Azure.Devices.Client
                     return false;
                 }
                 Report(ConnectionStatus.Connected, ConnectionStatusChangeReason.Connection_Ok);
-                if (onMessage != null && response.StatusCode == HttpStatusCode.OK)
+                if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    await onMessage(new Message(await response.Content.ReadAsByteArrayAsync(), response.Headers.ETag?.Tag.Trim('"')), handlerContext);
+                    var message = new Message(await response.Content.ReadAsByteArrayAsync(), response.Headers.ETag?.Tag.Trim('"'));
+                    if (onMessage == null) received = message;
+                    else await onMessage(message, handlerContext);
                 }
                 return true;
             }
@@ -142,6 +149,7 @@ namespace Microsoft.Azure.Devices.Client
         public Task CloseAsync()
         {
             stop?.Cancel();
+            Report(ConnectionStatus.Disabled, ConnectionStatusChangeReason.Client_Close);
             return Task.CompletedTask;
         }
 
@@ -152,6 +160,10 @@ namespace Microsoft.Azure.Devices.Client
 namespace Microsoft.Azure.Devices.Client.Exceptions
 {
     public class UnauthorizedException : Exception
+    {
+    }
+
+    public class IotHubCommunicationException : Exception
     {
     }
 }

@@ -21,12 +21,19 @@ namespace checkout.Tests
 
         static Harness()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string url = Url = $"http://localhost:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            string url = Url = FreeUrl();
             new Thread(() => Cloud.Program.Main(new[] { url })) { IsBackground = true }.Start();
             WaitFor(Log);
+        }
+
+        /// <summary>A localhost address on a port where nothing listens.</summary>
+        public static string FreeUrl()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = $"http://localhost:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            return url;
         }
 
         /// <summary>What probe answers first that is not null; a probe that throws (a file being

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using _norririo.checkout;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
@@ -72,12 +73,31 @@ namespace checkout.Tests
         }
 
         [Fact]
-        public void BadCredentialRegistersAgainAndReopens()
+        public void HubIsReopenedAfterBadCredentialOrWhileItCannotBeReached()
         {
             var (_, _, id) = StartRegister();
             Post("devices/" + id + "/key", "");
             WaitFor(() => Bodies("/cloudfprint/api/register", id).Count == 2 ? "" : null);
             Assert.NotNull(Result(id, SellTask())["fiscalParams"]);
+
+            // The register server names a hub that is down for two openings (the second from the
+            // status handler); when it is up it doesn't know the device, which registers there.
+            string hub = FreeUrl();
+            var register = new HttpListener { Prefixes = { hub } };
+            register.Start();
+            string folder = Snap(new JObject());
+            IConfiguration conf = new ConfigurationBuilder().SetBasePath(folder).AddJsonFile("appsettings.json").Build();
+            conf["registerUrl"] = hub + "cloudfprint/api/register";
+            _ = Task.Run(() => new IotHubClient().Run("TTY$" + Path.GetTempFileName(), conf));
+            HttpListenerContext registration = register.GetContext();
+            registration.Response.OutputStream.Write(Encoding.UTF8.GetBytes(new JObject { ["connString"] = $"HostName={new Uri(hub).Authority};DeviceId=none;SharedAccessKey=AAAA" }.ToString()));
+            registration.Response.Close();
+            register.Close();
+            Thread.Sleep(12000);
+            new Thread(() => Cloud.Program.Main(new[] { hub })) { IsBackground = true }.Start();
+            JObject task = SellTask();
+            WaitFor(() => new HttpClient().PostAsync(hub + "devices/" + Kept(folder).Single().Value["deviceId"] + "/messages/deviceBound", new StringContent(task.ToString())).Result.EnsureSuccessStatusCode());
+            Assert.NotNull(Body("/event", (string)task["cloudfprintData"]["task_id"])["fiscalParams"]);
         }
 
         [Fact]
