@@ -21,12 +21,12 @@ namespace _norririo.checkout
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             var dvs = Configuration.GetSection("devices").GetChildren();
-            dvs.Where(s => !(s["port"] ?? "").Contains("USB$")).ToList().ForEach(async s =>
+            foreach (var s in dvs.Where(s => !(s["port"] ?? "").Contains("USB$")).ToList())
             {
                 IotHubClient iotHubClient = new IotHubClient();
                 await iotHubClient.Run(s["port"] ?? "", Configuration);
                 iotHubClients.Add(iotHubClient);
-            });
+            }
 
             // USB discovery runs only when no device has a port outside "USB$"; a missing port
             // counts as one.

@@ -2,6 +2,8 @@ using System.Net;
 using System.Text;
 using _norririo.checkout;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static checkout.Tests.Harness;
@@ -26,6 +28,12 @@ namespace checkout.Tests
                 Assert.StartsWith("TTY$" + portFile, (string)kept["port"]);
                 Assert.Contains("Касса готова к работе", paper.ToString());
                 Assert.Contains("https://norririo.example/startcp/notset/" + id, paper.ToString());
+
+                // A register that can't be reached stops the program, not the process.
+                Snap(new JObject { ["gone"] = new JObject { ["port"] = "TTY$" + portFile + ".gone" } });
+                IHost host = Program.CreateHostBuilder(Array.Empty<string>()).Build();
+                host.Start();
+                Assert.True(host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.WaitHandle.WaitOne(30000));
             }
             finally
             {
