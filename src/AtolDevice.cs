@@ -92,6 +92,7 @@ namespace _norririo.checkout
 
             if (!fptr.isOpened())
             {
+                fptr.destroy();
                 throw new AtolDeviceNotConnectedException();
             }
 

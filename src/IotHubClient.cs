@@ -472,7 +472,7 @@ namespace _norririo.checkout
             {
                 if (!string.IsNullOrEmpty(resultTicket["fiscalParams"]["total"]?.ToString() ?? ""))
                 {
-                    return $"t={resultTicket["fiscalParams"]["fiscalDocumentDateTime"]:yyyyMMdd}T{resultTicket["fiscalParams"]["fiscalDocumentDateTime"]:HHmm}&s={((float)resultTicket["fiscalParams"]["total"]).ToString("F", System.Globalization.CultureInfo.InvariantCulture)}&fn={resultTicket["fiscalParams"]["fnNumber"]}&i={resultTicket["fiscalParams"]["fiscalDocumentNumber"]}&fp={resultTicket["fiscalParams"]["fiscalDocumentSign"]}&n={getTicketTypeCode(ticket["type"]?.ToString() ?? "")}";
+                    return $"t={resultTicket["fiscalParams"]["fiscalDocumentDateTime"]:yyyyMMdd}T{resultTicket["fiscalParams"]["fiscalDocumentDateTime"]:HHmm}&s={((decimal)resultTicket["fiscalParams"]["total"]).ToString("F", System.Globalization.CultureInfo.InvariantCulture)}&fn={resultTicket["fiscalParams"]["fnNumber"]}&i={resultTicket["fiscalParams"]["fiscalDocumentNumber"]}&fp={resultTicket["fiscalParams"]["fiscalDocumentSign"]}&n={getTicketTypeCode(ticket["type"]?.ToString() ?? "")}";
                 }
             }
             return "";
@@ -563,6 +563,7 @@ namespace _norririo.checkout
                         HttpResponseMessage obj = await cli.PostAsync(Configuration["registerUrl"] ?? "https://register.example/cloudfprint/api/register", new StringContent(deviceId.ToString(), Encoding.UTF8, "application/json"));
                         string content = await obj.Content.ReadAsStringAsync();
                         connString = JObject.Parse(content)["connString"].ToString();
+                        if (connString.Equals("")) Thread.Sleep(1000 * 5);
                         Console.Out.WriteLine("DBG: connection string received");
                     }
                 }

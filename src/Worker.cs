@@ -58,6 +58,7 @@ namespace _norririo.checkout
             // The mapping string is wrapped under "result" so JObject.Parse accepts it; the cast
             // below requires it to be a JSON array.
             JObject res = JObject.Parse("{\"result\": " + fptr.getParamString(65653) + "}");
+            fptr.destroy();
 
             return (JArray)res["result"];
         }

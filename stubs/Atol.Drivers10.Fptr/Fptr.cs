@@ -20,6 +20,8 @@ namespace Atol.Drivers10.Fptr
         string getParamString(int paramId);
 
         int readNextRecord();
+
+        int destroy();
     }
 
     public class Fptr : IFptr
