@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text;
-using _norririo.checkout;
 using Microsoft.Azure.Devices.Client;
 using Microsoft.Azure.Devices.Client.Exceptions;
 using Microsoft.Azure.Devices.Shared;
