@@ -16,9 +16,9 @@ namespace _norririo.checkout
 
         private volatile DeviceClient deviceClient;
 
-        private volatile ConnectionStatus s_connectionStatus;
+        private volatile ConnectionStatus connectionStatus;
 
-        private bool IsDeviceConnected => s_connectionStatus == ConnectionStatus.Connected;
+        private bool IsDeviceConnected => connectionStatus == ConnectionStatus.Connected;
 
         private static readonly TimeSpan s_sleepDuration = TimeSpan.FromSeconds(5);
 
@@ -68,11 +68,11 @@ namespace _norririo.checkout
         private async Task InitializeAndOpenClientAsync()
         {
             await Console.Out.WriteLineAsync("DBG: InitializeAndOpenClientAsync");
-            if (!ShouldClientBeInitialized(s_connectionStatus))
+            if (!ShouldClientBeInitialized(connectionStatus))
             {
                 return;
             }
-            if (ShouldClientBeInitialized(s_connectionStatus) && deviceClient != null)
+            if (ShouldClientBeInitialized(connectionStatus) && deviceClient != null)
             {
                 await Console.Out.WriteLineAsync("DBG: ShouldClientBeInitialized");
                 deviceClient.SetConnectionStatusChangesHandler(null);
@@ -87,8 +87,8 @@ namespace _norririo.checkout
                 await deviceClient.CompleteAsync(receivedMessage);
                 if (receivedMessage != null)
                 {
-                    string @string = Encoding.UTF8.GetString(receivedMessage.GetBytes());
-                    JObject ticket = JObject.Parse(@string);
+                    string messageText = Encoding.UTF8.GetString(receivedMessage.GetBytes());
+                    JObject ticket = JObject.Parse(messageText);
                     if (!lastTen.Contains(ticket["cloudfprintData"]["task_id"]?.ToString() ?? ""))
                     {
                         if (lastTen.Count == 10)
@@ -104,8 +104,8 @@ namespace _norririo.checkout
                                 atolDevice.setDomain(ticket["cloudfprintData"]["domain"]?.ToString() ?? "");
                             }
                             JObject resultTicket = atolDevice.Print(ticket);
-                            string text = generateQr(ticket, resultTicket);
-                            resultTicket["qr"] = text;
+                            string qr = generateQr(ticket, resultTicket);
+                            resultTicket["qr"] = qr;
                             resultTicket["requestTicket"] = ((JToken)ticket).DeepClone();
                             resultTicket["requestTicket"]["cloudfprintData"] = null;
                             await notify(ticket, cli, resultTicket);
@@ -122,7 +122,7 @@ namespace _norririo.checkout
                                         },
                                         {
                                             "NAME",
-                                            text
+                                            qr
                                         },
                                         {
                                             "DETAIL_TEXT",
@@ -169,7 +169,7 @@ namespace _norririo.checkout
                                             { "event_token", ticket["cloudfprintData"]["event_token"] },
                                             {
                                                 "log_message",
-                                                text
+                                                qr
                                             },
                                             {
                                                 "return_values",
@@ -203,14 +203,14 @@ namespace _norririo.checkout
                                                         "shiftNumber",
                                                         resultTicket["fiscalParams"]["shiftNumber"]
                                                     },
-                                                    { "qr", text },
+                                                    { "qr", qr },
                                                     {
                                                         "result",
                                                         resultTicket["ticket"]
                                                     },
                                                     {
                                                         "link",
-                                                        ((ticket["cloudfprintData"]["client_endpoint"]?.ToString() ?? "").Replace("rest", "marketplace/app") + ticket["cloudfprintData"]["appid"]?.ToString() + "/?" + text)
+                                                        ((ticket["cloudfprintData"]["client_endpoint"]?.ToString() ?? "").Replace("rest", "marketplace/app") + ticket["cloudfprintData"]["appid"]?.ToString() + "/?" + qr)
                                                     }
                                                 }
                                             }
@@ -224,7 +224,7 @@ namespace _norririo.checkout
                                 {
                                     if (!string.IsNullOrEmpty(ticket["cloudfprintData"]["entity"]?.ToString() ?? ""))
                                     {
-                                        string[] array = (ticket["cloudfprintData"]["entity"]?.ToString() + "_").Split("_");
+                                        string[] entity = (ticket["cloudfprintData"]["entity"]?.ToString() + "_").Split("_");
                                         await cli.PostAsync(ticket["cloudfprintData"]["client_endpoint"]?.ToString() + "crm.timeline.comment.add", new StringContent(new JObject
                                         {
                                             { "auth", ticket["cloudfprintData"]["access_token"] },
@@ -234,11 +234,11 @@ namespace _norririo.checkout
                                                 {
                                                     {
                                                         "ENTITY_TYPE",
-                                                        array[0]
+                                                        entity[0]
                                                     },
                                                     {
                                                         "ENTITY_ID",
-                                                        array[1]
+                                                        entity[1]
                                                     },
                                                     {
                                                         "COMMENT",
@@ -256,12 +256,12 @@ namespace _norririo.checkout
                                 {
                                     if (ticket["cloudfprintData"]["doWriteoff"].ToString() == "Y")
                                     {
-                                        IEnumerable<JToken> source = from s in ticket["items"]
+                                        IEnumerable<JToken> positions = from s in ticket["items"]
                                             where (s["type"]?.ToString() ?? "") == "position" && !string.IsNullOrEmpty(s["product_id"]?.ToString() ?? "")
                                             select s;
-                                        foreach (JToken position in source)
+                                        foreach (JToken position in positions)
                                         {
-                                            HttpResponseMessage obj = await cli.PostAsync(ticket["cloudfprintData"]["client_endpoint"]?.ToString() + "catalog.product.get", new StringContent(new JObject
+                                            HttpResponseMessage response = await cli.PostAsync(ticket["cloudfprintData"]["client_endpoint"]?.ToString() + "catalog.product.get", new StringContent(new JObject
                                             {
                                                 { "auth", ticket["cloudfprintData"]["access_token"] },
                                                 {
@@ -269,10 +269,9 @@ namespace _norririo.checkout
                                                     position["product_id"]
                                                 }
                                             }.ToString(), Encoding.UTF8, "application/json"));
-                                            string content = await obj.Content.ReadAsStringAsync();
+                                            string content = await response.Content.ReadAsStringAsync();
                                             JObject json = JObject.Parse(content);
-                                            double result = 0.0;
-                                            double.TryParse(json["result"]["product"]["quantity"]?.ToString() ?? "", out result);
+                                            double.TryParse(json["result"]["product"]["quantity"]?.ToString() ?? "", out double stock);
                                             await cli.PostAsync(ticket["cloudfprintData"]["client_endpoint"]?.ToString() + "catalog.product.update", new StringContent(new JObject
                                             {
                                                 { "auth", ticket["cloudfprintData"]["access_token"] },
@@ -298,7 +297,7 @@ namespace _norririo.checkout
                                                         },
                                                         {
                                                             "quantity",
-                                                            result + double.Parse(position["quantity"]?.ToString() ?? "") * getMultiply(ticket)
+                                                            stock + double.Parse(position["quantity"]?.ToString() ?? "") * getMultiply(ticket)
                                                         }
                                                     }
                                                 }
@@ -367,10 +366,10 @@ namespace _norririo.checkout
                             JObject resultTicket = jObject;
                             await notify(ticket, cli, resultTicket);
                         }
-                        catch (AtolJsonTaskValidationException ex3)
+                        catch (AtolJsonTaskValidationException ex)
                         {
                             JObject json = new JObject();
-                            json["error"] = string.Join('|', new string[2] { "Ошибка разбора задания", ex3.Message });
+                            json["error"] = string.Join('|', new string[2] { "Ошибка разбора задания", ex.Message });
                             JObject resultTicket = json;
                             await notify(ticket, cli, resultTicket);
                         }
@@ -381,13 +380,13 @@ namespace _norririo.checkout
                             JObject resultTicket = json;
                             await notify(ticket, cli, resultTicket);
                         }
-                        catch (Exception ex4)
+                        catch (Exception ex)
                         {
                             JObject json = new JObject();
                             json["error"] = string.Join('|', new string[2]
                             {
-                                ex4.Message,
-                                ex4.StackTrace
+                                ex.Message,
+                                ex.StackTrace
                             });
                             JObject resultTicket = json;
                             await notify(ticket, cli, resultTicket);
@@ -495,16 +494,14 @@ namespace _norririo.checkout
 
         private async void ConnectionStatusChangeHandler(ConnectionStatus status, ConnectionStatusChangeReason reason)
         {
-            s_connectionStatus = status;
-            ConnectionStatus connectionStatus = status;
-            await Console.Out.WriteLineAsync("DBG: connectionStatus=" + connectionStatus.ToString());
-            switch (connectionStatus)
+            connectionStatus = status;
+            await Console.Out.WriteLineAsync("DBG: connectionStatus=" + status.ToString());
+            switch (status)
             {
                 case ConnectionStatus.Disconnected:
                     {
-                        ConnectionStatusChangeReason statusChangeReason = reason;
-                        await Console.Out.WriteLineAsync("DBG: statusChangeReason=" + statusChangeReason.ToString());
-                        switch (statusChangeReason)
+                        await Console.Out.WriteLineAsync("DBG: statusChangeReason=" + reason.ToString());
+                        switch (reason)
                         {
                             case ConnectionStatusChangeReason.Device_Disabled:
                             case ConnectionStatusChangeReason.No_Network:
@@ -550,7 +547,7 @@ namespace _norririo.checkout
             return true;
         }
 
-        private async Task<string> getConnString(JObject deviceId)
+        private async Task<string> getConnString(JObject request)
         {
             string connString = "";
             while (connString.Equals(""))
@@ -559,8 +556,8 @@ namespace _norririo.checkout
                 {
                     using (HttpClient cli = new HttpClient())
                     {
-                        HttpResponseMessage obj = await cli.PostAsync(Configuration["registerUrl"] ?? "https://register.example/cloudfprint/api/register", new StringContent(deviceId.ToString(), Encoding.UTF8, "application/json"));
-                        string content = await obj.Content.ReadAsStringAsync();
+                        HttpResponseMessage response = await cli.PostAsync(Configuration["registerUrl"] ?? "https://register.example/cloudfprint/api/register", new StringContent(request.ToString(), Encoding.UTF8, "application/json"));
+                        string content = await response.Content.ReadAsStringAsync();
                         connString = JObject.Parse(content)["connString"].ToString();
                         if (connString.Equals("")) Thread.Sleep(1000 * 5);
                         Console.Out.WriteLine("DBG: connection string received");
