@@ -44,7 +44,7 @@ namespace _norririo.checkout
         {
             Configuration = conf;
             atolDevice = new AtolDevice(port, Configuration);
-            string str = await getConnString(new JObject
+            connectionString = await getConnString(new JObject
             {
                 {
                     "id",
@@ -55,7 +55,6 @@ namespace _norririo.checkout
                     ver
                 }
             });
-            connectionString = str;
             try
             {
                 await InitializeAndOpenClientAsync();
@@ -106,7 +105,7 @@ namespace _norririo.checkout
                             JObject resultTicket = atolDevice.Print(ticket);
                             string qr = generateQr(ticket, resultTicket);
                             resultTicket["qr"] = qr;
-                            resultTicket["requestTicket"] = ((JToken)ticket).DeepClone();
+                            resultTicket["requestTicket"] = ticket.DeepClone();
                             resultTicket["requestTicket"]["cloudfprintData"] = null;
                             await notify(ticket, cli, resultTicket);
                             if (!string.IsNullOrEmpty(ticket["cloudfprintData"]["client_endpoint"]?.ToString() ?? ""))
@@ -361,34 +360,30 @@ namespace _norririo.checkout
                         }
                         catch (AtolDeviceNotConnectedException)
                         {
-                            JObject jObject = new JObject();
-                            jObject["error"] = string.Join('|', new string[2] { "Соединение с кассой", "Не удалось подключиться к кассе по USB, проверьте провода или выключите другие программы" });
-                            JObject resultTicket = jObject;
+                            JObject resultTicket = new JObject();
+                            resultTicket["error"] = string.Join('|', new string[2] { "Соединение с кассой", "Не удалось подключиться к кассе по USB, проверьте провода или выключите другие программы" });
                             await notify(ticket, cli, resultTicket);
                         }
                         catch (AtolJsonTaskValidationException ex)
                         {
-                            JObject json = new JObject();
-                            json["error"] = string.Join('|', new string[2] { "Ошибка разбора задания", ex.Message });
-                            JObject resultTicket = json;
+                            JObject resultTicket = new JObject();
+                            resultTicket["error"] = string.Join('|', new string[2] { "Ошибка разбора задания", ex.Message });
                             await notify(ticket, cli, resultTicket);
                         }
                         catch (AtolJsonTaskProcessException ex)
                         {
-                            JObject json = new JObject();
-                            json["error"] = string.Join('|', new string[2] { "Ошибка печати чека", ex.Message });
-                            JObject resultTicket = json;
+                            JObject resultTicket = new JObject();
+                            resultTicket["error"] = string.Join('|', new string[2] { "Ошибка печати чека", ex.Message });
                             await notify(ticket, cli, resultTicket);
                         }
                         catch (Exception ex)
                         {
-                            JObject json = new JObject();
-                            json["error"] = string.Join('|', new string[2]
+                            JObject resultTicket = new JObject();
+                            resultTicket["error"] = string.Join('|', new string[2]
                             {
                                 ex.Message,
                                 ex.StackTrace
                             });
-                            JObject resultTicket = json;
                             await notify(ticket, cli, resultTicket);
                         }
                     }
@@ -408,7 +403,7 @@ namespace _norririo.checkout
 
         private double getMultiply(JObject ticket)
         {
-            return ((string)ticket["type"]).ToString() switch
+            return (string)ticket["type"] switch
             {
                 "sell" => -1.0,
                 "buy" => 1.0,
@@ -508,7 +503,7 @@ namespace _norririo.checkout
                                 break;
                             case ConnectionStatusChangeReason.Bad_Credential:
                                 {
-                                    string str = await getConnString(new JObject
+                                    connectionString = await getConnString(new JObject
                                     {
                                         {
                                             "id",
@@ -519,7 +514,6 @@ namespace _norririo.checkout
                                             ver
                                         }
                                     });
-                                    connectionString = str;
                                     await InitializeAndOpenClientAsync();
                                     break;
                                 }
