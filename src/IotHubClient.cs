@@ -553,13 +553,13 @@ namespace _norririo.checkout
                         HttpResponseMessage response = await cli.PostAsync(Configuration["registerUrl"] ?? "https://register.example/cloudfprint/api/register", new StringContent(request.ToString(), Encoding.UTF8, "application/json"));
                         string content = await response.Content.ReadAsStringAsync();
                         connString = JObject.Parse(content)["connString"].ToString();
-                        if (connString.Equals("")) Thread.Sleep(1000 * 5);
+                        if (connString.Equals("")) Thread.Sleep(s_sleepDuration);
                         Console.Out.WriteLine("DBG: connection string received");
                     }
                 }
                 catch (Exception)
                 {
-                    Thread.Sleep(1000 * 5);
+                    Thread.Sleep(s_sleepDuration);
                 }
             }
             return string.IsNullOrEmpty(connString) ? connectionString : connString;
