@@ -222,11 +222,11 @@ namespace _norririo.checkout
             fptr.setParam(65545, 1);
             fptr.queryData();
 
-            double cashSum = fptr.getParamDouble(65613);
+            double cardSum = fptr.getParamDouble(65613);
 
             if (!EoT) fptr.close();
 
-            return cashSum;
+            return cardSum;
         }
 
         public JObject Print(JObject jsonTask)
@@ -361,14 +361,14 @@ namespace _norririo.checkout
                 fptr.beginReadRecords();
                 string recordsID = fptr.getParamString(65764);
                 // The first record returned is skipped and is not part of the text.
-                bool chk = true;
+                bool firstRecord = true;
                 while (AtolDevice.ReadNextRecord(fptr, recordsID) == 0)
                 {
                     string row = fptr.getParamString(65536);
-                    if (!chk)
+                    if (!firstRecord)
                         result.AppendLine(row);
                     else
-                        chk = false;
+                        firstRecord = false;
                 }
                 fptr.setParam(65764, recordsID);
                 fptr.endReadRecords();
