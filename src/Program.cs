@@ -20,8 +20,8 @@ namespace _norririo.checkout
                 {
                     baseDirectory = Environment.GetEnvironmentVariable("SNAP_COMMON");
                 }
-                IConfiguration instance = new ConfigurationBuilder().SetBasePath(baseDirectory).AddJsonFile("appsettings.json", optional: true, reloadOnChange: true).Build();
-                services.AddSingleton(instance);
+                IConfiguration configuration = new ConfigurationBuilder().SetBasePath(baseDirectory).AddJsonFile("appsettings.json", optional: true, reloadOnChange: true).Build();
+                services.AddSingleton(configuration);
                 services.AddHostedService<Worker>();
             });
         }

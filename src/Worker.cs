@@ -20,17 +20,17 @@ namespace _norririo.checkout
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            var dvs = Configuration.GetSection("devices").GetChildren();
-            foreach (var s in dvs.Where(s => !(s["port"] ?? "").Contains("USB$")).ToList())
+            var devices = Configuration.GetSection("devices").GetChildren();
+            foreach (var device in devices.Where(s => !(s["port"] ?? "").Contains("USB$")).ToList())
             {
                 IotHubClient iotHubClient = new IotHubClient();
-                await iotHubClient.Run(s["port"] ?? "", Configuration);
+                await iotHubClient.Run(device["port"] ?? "", Configuration);
                 iotHubClients.Add(iotHubClient);
             }
 
             // USB discovery runs only when no device has a port outside "USB$"; a missing port
             // counts as one.
-            if (dvs.Where(s => !(s["port"] ?? "").Contains("USB$")).ToList().Count == 0)
+            if (devices.Where(s => !(s["port"] ?? "").Contains("USB$")).ToList().Count == 0)
             {
                 var usbs = getAvailableDevicePorts();
                 foreach (var port in usbs)
